@@ -33,16 +33,16 @@ internal static class PaystackTransactionStatusMapper
         // rather than guessed at: acting on it before it is understood is how the books end up wrong.
         if (!IsSuccessful(transaction))
         {
-            return new PaystackStatusReading(Status(GatewayPaymentState.NotCompleted, rawStatus), Settled: false);
+            return new PaystackStatusReading(Status(GatewayPaymentState.NotCompleted, rawStatus), PaidAnswerUnusable: false);
         }
 
         (long Minor, PaystackCurrency Currency)? trusted = TrustedAmount(transaction, requestedReference, accepted);
 
         if (trusted is null)
         {
-            // This is the only path where Settled is true: the transaction succeeded, but its
+            // This is the only path where PaidAnswerUnusable is true: the transaction succeeded, but its
             // reference, currency or amount could not be trusted.
-            return new PaystackStatusReading(Status(GatewayPaymentState.NotCompleted, rawStatus), Settled: true);
+            return new PaystackStatusReading(Status(GatewayPaymentState.NotCompleted, rawStatus), PaidAnswerUnusable: true);
         }
 
         // Only this path carries an amount, a currency and a possibly saved card.
@@ -54,7 +54,7 @@ internal static class PaystackTransactionStatusMapper
             trusted.Value.Currency.Numeric)
         {
             SavedMethod = SavedMethodOf(transaction, now)
-        }, Settled: false);
+        }, PaidAnswerUnusable: false);
     }
 
     /// <summary>

@@ -92,9 +92,9 @@ internal sealed class PaystackWebhookEndpoint
             return Text(HttpStatusCode.BadRequest, Refused);
         }
 
-        // Only a charge event names an order to re-read; an event that names nothing usable is acknowledged and
-        // otherwise ignored.
-        if (notification.Kind is PaystackWebhookEventKind.ChargeSucceeded or PaystackWebhookEventKind.ChargeFailed
+        // A charge event and a refund event each name the order of their transaction to re-read; an event that names
+        // nothing usable is acknowledged and otherwise ignored.
+        if (notification.Kind is PaystackWebhookEventKind.ChargeSuccess or PaystackWebhookEventKind.RefundChanged
             && PaystackReferences.IsValid(notification.Reference)
             && call.Host is IPluginHostPaymentApi paymentHost)
         {

@@ -58,7 +58,7 @@ internal static class PaystackRequests
         // empty channel set is sent as null rather than an empty list.
         var body = new PaystackInitializeBodyWire(
             Email: payerEmail,
-            AmountMinor: instruction.AmountMinor,
+            Amount: instruction.AmountMinor,
             Currency: currency.Alpha,
             Reference: reference,
             CallbackUrl: instruction.ReturnUrl,
@@ -89,7 +89,7 @@ internal static class PaystackRequests
         // checkout.
         var body = new PaystackChargeBodyWire(
             Email: email,
-            AmountMinor: amountMinor,
+            Amount: amountMinor,
             AuthorizationCode: authorizationCode,
             Reference: reference,
             Currency: currency.Alpha,

@@ -27,11 +27,11 @@ internal sealed record PaystackAuthorizationWire(
     /// </summary>
     public PaystackAuthorization ToDomain()
         => new(
-            AuthorizationCode: AuthorizationCode!,
+            Code: AuthorizationCode!,
             Reusable: Reusable ?? false,
             Channel: PaystackChannels.FromWord(Channel),
             Brand: Brand!,
             Last4: Last4!,
-            ExpMonth: ExpMonth ?? 0,
-            ExpYear: ExpYear ?? 0);
+            ExpiryMonth: ExpMonth ?? 0,
+            ExpiryYear: ExpYear ?? 0);
 }

@@ -22,7 +22,7 @@ internal sealed record PaystackCustomerWire(
         // The ! only silences warnings, so a missing customer_code or email reaches the domain
         // object as null.
         return new PaystackCustomer(
-            CustomerCode: CustomerCode!,
+            Code: CustomerCode!,
             Email: Email!,
             Authorizations: rows);
     }

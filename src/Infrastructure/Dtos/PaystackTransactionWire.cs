@@ -16,13 +16,13 @@ internal sealed record PaystackTransactionWire(
     [property: JsonPropertyName("metadata")] JsonElement? Metadata = null)
 {
     public PaystackTransaction ToDomain() => new(
-        reference: Reference,
-        status: PaystackStatusWords.ToTransactionStatus(Status),
-        currency: Currency,
-        amount: Amount,
-        authorization: Authorization?.ToDomain(),
-        customerCode: Customer?.CustomerCode,
-        saveForCustomerId: SaveForCustomerOf(Metadata));
+        Reference: Reference,
+        Status: PaystackStatusWords.ToTransactionStatus(Status),
+        Currency: Currency,
+        Amount: Amount,
+        Authorization: Authorization?.ToDomain(),
+        CustomerCode: Customer?.CustomerCode,
+        SaveForCustomer: SaveForCustomerOf(Metadata));
 
     /// <summary>Reads the save-for-customer marker from the metadata, tolerating metadata arriving as an object or
     /// as a JSON-encoded string.</summary>

@@ -1,0 +1,22 @@
+// Stands in for the Hostpanel plug-in SDK: the base class a payment gateway plug-in derives from.
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace Hostpanel.Sdk.Base;
+
+public abstract class PaymentGatewayBase
+{
+    private readonly IConfiguration _configuration;
+
+    protected PaymentGatewayBase(string pluginId, IConfiguration configuration, ILogger logger)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
+        _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
+        Logger = logger ?? throw new ArgumentNullException(nameof(logger));
+    }
+
+    protected ILogger Logger { get; }
+
+    /// <summary>The configuration's value under the key, or null where it has none.</summary>
+    protected string? GetConfig(string key) => _configuration[key];
+}
