@@ -10,9 +10,8 @@ public abstract class PaymentGatewayBase
 
     protected PaymentGatewayBase(string pluginId, IConfiguration configuration, ILogger logger)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
-        _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
-        Logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _configuration = configuration;
+        Logger = logger;
     }
 
     protected ILogger Logger { get; }

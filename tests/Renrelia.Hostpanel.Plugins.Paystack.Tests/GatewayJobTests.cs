@@ -198,10 +198,10 @@ public class GatewayJobTests
             signature is null ? new Dictionary<string, IReadOnlyList<string>>() : new() { ["X-Paystack-Signature"] = [signature] },
             Encoding.UTF8.GetBytes(body), host);
 
-    private static async Task<string> EnsureCustomerAsync(Harness harness) =>
+    internal static async Task<string> EnsureCustomerAsync(Harness harness) =>
         (await ((IStoredCredentialPlugin)harness.Gateway).EnsureCustomerAsync(new CredentialCustomerContext(Email, "Ada"), None)).CustomerRef;
 
-    private static Task<PaymentSession> Checkout(Harness harness, string order, long amount, string? saveFor = null) =>
+    internal static Task<PaymentSession> Checkout(Harness harness, string order, long amount, string? saveFor = null) =>
         ((IPaymentPlugin)harness.Gateway).CreatePaymentAsync(
             new PaymentInstruction(order, amount, null, Email, Harness.ReturnUrl, "Hosting", saveFor is not null, saveFor), None);
 

@@ -30,7 +30,7 @@ public class GatewayRuleTests
         foreach (var (settings, named) in cases)
         {
             var harness = new Harness(settings);
-            var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() => Checkout(harness, "INV-1"));
+            var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() => Checkout(harness, "INV-1", 5000));
             Assert.Contains(named, refusal.Message);
             Assert.Null(harness.Paystack.Transaction("INV-1"));
         }
@@ -80,7 +80,7 @@ public class GatewayRuleTests
         var harness = new Harness();
         IPaymentRefundStatePlugin refunds = harness.Gateway;
         var instruction = new RefundInstruction("INV-1", 1000, "r-1");
-        await Checkout(harness, "INV-1");
+        await Checkout(harness, "INV-1", 5000);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => refunds.StartRefundAsync(instruction, None));
 
@@ -100,14 +100,14 @@ public class GatewayRuleTests
     {
         var harness = new Harness();
         IStoredCredentialPlugin credentials = harness.Gateway;
-        var customer = (await credentials.EnsureCustomerAsync(new CredentialCustomerContext("a@b.co", null), None)).CustomerRef;
+        var customer = await EnsureCustomerAsync(harness);
         var other = (await credentials.EnsureCustomerAsync(new CredentialCustomerContext("b@b.co", null), None)).CustomerRef;
-        await Checkout(harness, "INV-1", customer);
+        await Checkout(harness, "INV-1", 5000, customer);
         var card = harness.Paystack.Pay("INV-1").Code;
         harness.Paystack.LetChargesSucceed();
 
         await Assert.ThrowsAsync<ArgumentException>(() => credentials.EnsureCustomerAsync(new CredentialCustomerContext(null, "Ada"), None));
-        await Assert.ThrowsAsync<ArgumentException>(() => credentials.ListMethodsAsync("a@b.co", None));
+        await Assert.ThrowsAsync<ArgumentException>(() => credentials.ListMethodsAsync("ada@example.com", None));
         await Assert.ThrowsAsync<InvalidOperationException>(() => credentials.SetDefaultMethodAsync(other, card, None));
         var elsewhere = await credentials.ChargeAsync(new StoredChargeInstruction(other, card, 100, null, "k-1"), None);
         Assert.Equal(StoredChargeOutcome.Declined, elsewhere.Outcome);
@@ -146,8 +146,4 @@ public class GatewayRuleTests
         Assert.Equal(200, await Send(endpoints, refund));
         Assert.Equal(["INV-2"], host.Reads);
     }
-
-    private static Task<PaymentSession> Checkout(Harness harness, string order, string? saveFor = null) =>
-        ((IPaymentPlugin)harness.Gateway).CreatePaymentAsync(
-            new PaymentInstruction(order, 5000, null, "a@b.co", Harness.ReturnUrl, null, saveFor is not null, saveFor), None);
 }
