@@ -3,7 +3,9 @@ using Hostpanel.Sdk.Plugins.Endpoints;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Payment;
 using Hostpanel.Sdk.Plugins.StoredCredentials;
+using Renrelia.Hostpanel.Plugins.Paystack.Application;
 using Renrelia.Hostpanel.Plugins.Paystack.Domain;
+using Renrelia.Hostpanel.Plugins.Paystack.Domain.Enums;
 using static Renrelia.Hostpanel.Plugins.Paystack.Tests.GatewayJobTests;
 
 namespace Renrelia.Hostpanel.Plugins.Paystack.Tests;
@@ -72,6 +74,11 @@ public class GatewayRuleTests
 
         Assert.Equal((GatewayPaymentState.Succeeded, 900L, "840", null), (paid.State, paid.AmountMinor, paid.Currency, paid.SavedMethod));
         Assert.Equal((GatewayPaymentState.NotCompleted, null), (untrusted.State, untrusted.AmountMinor));
+        // Only the paid answer in a currency not accepted is flagged for the gateway's warning.
+        var paidInUsd = new PaystackTransaction("INV-1", PaystackTransactionStatus.Success, "USD", 900m);
+        Assert.Equal((false, true), (
+            PaystackTransactionStatusMapper.Map(paidInUsd, "INV-1", [new("USD", "840")], harness.Time.GetUtcNow()).PaidAnswerUnusable,
+            PaystackTransactionStatusMapper.Map(paidInUsd, "INV-1", [], harness.Time.GetUtcNow()).PaidAnswerUnusable));
     }
 
     [Fact]
