@@ -402,7 +402,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
         ArgumentNullException.ThrowIfNull(call);
         // The key is read with GetConfig, not Require, so the endpoint may receive an empty or
         // missing key. A new endpoint is made for each call.
-        var endpoint = new PaystackWebhookEndpoint(GetConfig("api_key"), Logger);
+        var endpoint = new PaystackWebhookEndpoint(GetConfig(PaystackConfigKeys.ApiKey), Logger);
         return await endpoint.HandleAsync(call, ct);
     }
 
@@ -414,7 +414,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
         // The mode is read before the key, so a bad 'mode' setting is reported even when 'api_key'
         // is missing.
         var mode = ConfiguredMode();
-        var apiKey = Require("api_key");
+        var apiKey = Require(PaystackConfigKeys.ApiKey);
 
         // A key must belong to the configured mode: a test key for test, a live key
         // for live.
@@ -444,7 +444,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
 
     private PaystackMode ConfiguredMode()
     {
-        var configured = GetConfig("mode");
+        var configured = GetConfig(PaystackConfigKeys.Mode);
         // A blank setting means test. The names are compared exactly, so "Test" or "LIVE" throws.
         return string.IsNullOrWhiteSpace(configured)
             ? PaystackMode.Test
@@ -461,7 +461,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
     {
         // One currency is configured; NGN is what this plugin takes when nothing is
         // said.
-        var alpha = GetConfig("currency");
+        var alpha = GetConfig(PaystackConfigKeys.Currency);
         // The setting is trimmed before lookup. The error names the trimmed value.
         var currency = string.IsNullOrWhiteSpace(alpha) ? DefaultCurrency : alpha.Trim();
         return PaystackCurrencies.FromAlpha(currency)
@@ -477,7 +477,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
     {
         // bool.TryParse takes "true" in any letter case. An empty, missing or unparseable value
         // falls back to the single configured currency.
-        if (bool.TryParse(GetConfig("all_currencies"), out var all) && all)
+        if (bool.TryParse(GetConfig(PaystackConfigKeys.AllCurrencies), out var all) && all)
         {
             return PaystackCurrencies.All;
         }
@@ -488,7 +488,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
         {
             return new[] { ConfiguredCurrency() };
         }
-        var alpha = GetConfig("currency");
+        var alpha = GetConfig(PaystackConfigKeys.Currency);
         // The lenient reading never throws: an unusable 'currency' setting yields no currency at
         // all, so AcceptsCurrency answers false for every number instead of failing the panel's
         // check.
@@ -518,7 +518,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
     {
         try
         {
-            return PaystackChannels.Parse(GetConfig("channels"));
+            return PaystackChannels.Parse(GetConfig(PaystackConfigKeys.Channels));
         }
         catch (FormatException ex)
         {
@@ -534,7 +534,7 @@ public sealed class PaystackPaymentGateway : PaymentGatewayBase, IStoredCredenti
     {
         try
         {
-            return PaystackSplit.Read(GetConfig("split_code"), GetConfig("subaccount"));
+            return PaystackSplit.Read(GetConfig(PaystackConfigKeys.SplitCode), GetConfig(PaystackConfigKeys.Subaccount));
         }
         catch (FormatException ex)
         {

@@ -117,11 +117,11 @@ internal sealed class PaystackApiClient : IPaystackApi
         var body = PaystackRequests.Initialize(instruction, reference, currency, payerEmail, options);
 
         var answer = await SendAsync(
-            HttpMethod.Post, PaystackEndpoints.Initialize, "initialize transaction", body, ct);
+            HttpMethod.Post, PaystackEndpoints.Initialize, PaystackOperations.Initialize, body, ct);
 
         // Read throws UnreadableAnswer when the envelope's status is not true or its data is
         // absent, so a null checkout is never returned.
-        return Read<PaystackInitializeWire>(answer, "initialize transaction").ToDomain();
+        return Read<PaystackInitializeWire>(answer, PaystackOperations.Initialize).ToDomain();
     }
 
     /// <inheritdoc />
@@ -131,9 +131,9 @@ internal sealed class PaystackApiClient : IPaystackApi
         // Verify escapes the reference as data, so a reference holding a slash or a question mark
         // stays one path segment.
         var answer = await SendAsync(
-            HttpMethod.Get, PaystackEndpoints.Verify(reference), "verify transaction", null, ct);
+            HttpMethod.Get, PaystackEndpoints.Verify(reference), PaystackOperations.Verify, null, ct);
 
-        return Read<PaystackTransactionWire>(answer, "verify transaction").ToDomain();
+        return Read<PaystackTransactionWire>(answer, PaystackOperations.Verify).ToDomain();
     }
 
     /// <inheritdoc />
@@ -141,9 +141,9 @@ internal sealed class PaystackApiClient : IPaystackApi
     public async Task<PaystackRefund> FetchRefundAsync(string refundId, CancellationToken ct)
     {
         var answer = await SendAsync(
-            HttpMethod.Get, PaystackEndpoints.Refund(refundId), "fetch refund", null, ct);
+            HttpMethod.Get, PaystackEndpoints.Refund(refundId), PaystackOperations.FetchRefund, null, ct);
 
-        return Read<PaystackRefundWire>(answer, "fetch refund").ToDomain();
+        return Read<PaystackRefundWire>(answer, PaystackOperations.FetchRefund).ToDomain();
     }
 
     /// <inheritdoc />
@@ -158,9 +158,9 @@ internal sealed class PaystackApiClient : IPaystackApi
         try
         {
             var answer = await SendAsync(
-                HttpMethod.Get, PaystackEndpoints.Customer(codeOrEmail), "fetch customer", null, ct);
+                HttpMethod.Get, PaystackEndpoints.Customer(codeOrEmail), PaystackOperations.FetchCustomer, null, ct);
 
-            return Read<PaystackCustomerWire>(answer, "fetch customer").ToDomain();
+            return Read<PaystackCustomerWire>(answer, PaystackOperations.FetchCustomer).ToDomain();
         }
         catch (PaystackApiException exception) when (exception.Kind == PaystackFailureKind.NotFound)
         {
@@ -192,10 +192,10 @@ internal sealed class PaystackApiClient : IPaystackApi
     public async Task<PaystackCustomer> CreateCustomerAsync(string email, string name, CancellationToken ct)
     {
         var answer = await SendAsync(
-            HttpMethod.Post, PaystackEndpoints.Customers, "create customer",
+            HttpMethod.Post, PaystackEndpoints.Customers, PaystackOperations.CreateCustomer,
             PaystackRequests.Customer(email, name), ct);
 
-        return Read<PaystackCustomerWire>(answer, "create customer").ToDomain();
+        return Read<PaystackCustomerWire>(answer, PaystackOperations.CreateCustomer).ToDomain();
     }
 
     /// <inheritdoc />
@@ -218,9 +218,9 @@ internal sealed class PaystackApiClient : IPaystackApi
             // Failures with no HTTP status, such as transport faults, redirects or an unreadable
             // 2xx answer, carry a null HttpStatus, so they pass the 400 filter below and rise.
             var answer = await SendAsync(
-                HttpMethod.Post, PaystackEndpoints.ChargeAuthorization, "charge authorization", body, ct);
+                HttpMethod.Post, PaystackEndpoints.ChargeAuthorization, PaystackOperations.ChargeAuthorization, body, ct);
 
-            return Read<PaystackTransactionWire>(answer, "charge authorization").ToDomain();
+            return Read<PaystackTransactionWire>(answer, PaystackOperations.ChargeAuthorization).ToDomain();
         }
         catch (PaystackApiException exception) when (exception.HttpStatus == HttpStatusCode.BadRequest)
         {
@@ -236,12 +236,12 @@ internal sealed class PaystackApiClient : IPaystackApi
     public async Task DeactivateAuthorizationAsync(string authorizationCode, CancellationToken ct)
     {
         var answer = await SendAsync(
-            HttpMethod.Post, PaystackEndpoints.DeactivateAuthorization, "deactivate authorization",
+            HttpMethod.Post, PaystackEndpoints.DeactivateAuthorization, PaystackOperations.DeactivateAuthorization,
             PaystackRequests.Deactivate(authorizationCode), ct);
 
         // The data is discarded and may be any shape or absent; only the envelope's status flag
         // confirms the deactivation.
-        ReadEnvelope<JsonElement?>(answer, "deactivate authorization");
+        ReadEnvelope<JsonElement?>(answer, PaystackOperations.DeactivateAuthorization);
     }
 
     /// <inheritdoc />
@@ -251,14 +251,14 @@ internal sealed class PaystackApiClient : IPaystackApi
     public async Task<IReadOnlyList<PaystackRefund>> ListRefundsAsync(string reference, CancellationToken ct)
     {
         var answer = await SendAsync(
-            HttpMethod.Get, PaystackEndpoints.RefundsOf(reference), "list refunds", null, ct);
+            HttpMethod.Get, PaystackEndpoints.RefundsOf(reference), PaystackOperations.ListRefunds, null, ct);
 
-        var envelope = ReadEnvelope<IReadOnlyList<PaystackRefundWire>>(answer, "list refunds");
+        var envelope = ReadEnvelope<IReadOnlyList<PaystackRefundWire>>(answer, PaystackOperations.ListRefunds);
 
         // Missing data is unreadable, but an empty list is a valid answer and is returned as
         // empty.
         var wires = envelope.Data
-                    ?? throw new PaystackApiException("list refunds", PaystackFailureKind.UnreadableAnswer);
+                    ?? throw new PaystackApiException(PaystackOperations.ListRefunds, PaystackFailureKind.UnreadableAnswer);
 
         // The endpoint pages at a hundred refunds and a transaction is not limited in how many it
         // carries. Any of these means there may be more than is held here, so the list is refused
@@ -268,7 +268,7 @@ internal sealed class PaystackApiClient : IPaystackApi
         {
             // Worked: 100 refunds on one page are refused, since a full page cannot be told from
             // the first of several; 99 with no meta pass, as a null page count compares false.
-            throw new PaystackApiException("list refunds", PaystackFailureKind.IncompleteRefundList);
+            throw new PaystackApiException(PaystackOperations.ListRefunds, PaystackFailureKind.IncompleteRefundList);
         }
 
         return wires.Select(r => r.ToDomain()).ToList();
@@ -284,9 +284,9 @@ internal sealed class PaystackApiClient : IPaystackApi
     {
         var body = PaystackRequests.Refund(reference, amountMinor, merchantNote);
 
-        var answer = await SendAsync(HttpMethod.Post, PaystackEndpoints.Refunds, "create refund", body, ct);
+        var answer = await SendAsync(HttpMethod.Post, PaystackEndpoints.Refunds, PaystackOperations.CreateRefund, body, ct);
 
-        return Read<PaystackRefundWire>(answer, "create refund").ToDomain();
+        return Read<PaystackRefundWire>(answer, PaystackOperations.CreateRefund).ToDomain();
     }
 
     /// <summary>
