@@ -119,7 +119,7 @@ internal sealed class PaystackWebhookEndpoint
         {
             // Header names are compared case-insensitively, as HTTP defines them. The first entry
             // with this name decides the result.
-            if (string.Equals(name, "x-paystack-signature", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name, PaystackWebhookSignature.HeaderName, StringComparison.OrdinalIgnoreCase))
             {
                 // No value or several values give null, the same result as a missing header.
                 return values.Count == 1 ? values[0] : null;

@@ -6,7 +6,7 @@ namespace Renrelia.Hostpanel.Plugins.Paystack.Infrastructure.Dtos;
 /// <summary>DTO for checkout metadata.</summary>
 internal sealed record PaystackMetadataWire(
     [property: JsonPropertyName("custom_fields")] IReadOnlyList<PaystackCustomFieldWire> CustomFields,
-    [property: JsonPropertyName("hostpanel_save_for")] [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? SaveForCustomer = null)
+    [property: JsonPropertyName(PaystackMetadataWire.SaveForCustomerKey)] [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? SaveForCustomer = null)
 {
     /// <summary>The metadata key the save-card customer id rides under; Paystack
     /// echoes metadata back verbatim on the charge event, so this correlates the

@@ -43,7 +43,7 @@ internal sealed record PaystackTransactionWire(
             // Object metadata needs no parse, so the original element is read directly.
             JsonElement container = parsed?.RootElement ?? element;
             return container.ValueKind == JsonValueKind.Object &&
-                   container.TryGetProperty("hostpanel_save_for", out var marker) &&
+                   container.TryGetProperty(PaystackMetadataWire.SaveForCustomerKey, out var marker) &&
                    marker.ValueKind == JsonValueKind.String
                 ? marker.GetString()
                 : null;
