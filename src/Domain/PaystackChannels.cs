@@ -61,7 +61,7 @@ internal static class PaystackChannels
     {
         // The projection to a nullable type makes no match return null instead of the enum's
         // default value, which could be a real channel.
-        return Table.Where(e => string.Equals(e.Value.Word, word, StringComparison.OrdinalIgnoreCase)).Select<KeyValuePair<PaystackChannel, (string Word, string[]? Currencies)>, PaystackChannel?>(e => e.Key).FirstOrDefault();
+        return Table.Where(e => string.Equals(e.Value.Word, word, StringComparison.OrdinalIgnoreCase)).Select(e => (PaystackChannel?)e.Key).FirstOrDefault();
     }
 
     public static string WireWord(PaystackChannel channel) => Table[channel].Word;

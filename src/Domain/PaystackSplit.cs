@@ -16,16 +16,16 @@ internal sealed record PaystackSplit(string? SplitCode, string? Subaccount)
     // never tried.
     public static PaystackSplit Read(string? splitCode, string? subaccount)
     {
-        var lazyCode = Clean(splitCode);
+        var splitCodeValue = Clean(splitCode);
         var subaccountCode = Clean(subaccount);
         // Both values are cleaned before this check, so a blank split code beside a subaccount is
         // not an error.
-        if (lazyCode is not null && subaccountCode is not null)
+        if (splitCodeValue is not null && subaccountCode is not null)
         {
             throw new FormatException("Set either a split code or a subaccount, not both.");
         }
 
-        if (lazyCode is not null && !PaystackIdentifiers.IsSplitCode(lazyCode))
+        if (splitCodeValue is not null && !PaystackIdentifiers.IsSplitCode(splitCodeValue))
         {
             throw new FormatException("The split code is not a Paystack split code.");
         }
@@ -37,7 +37,7 @@ internal sealed record PaystackSplit(string? SplitCode, string? Subaccount)
 
         // Two absent values give the shared None. Record equality makes it equal to new(null,
         // null) either way.
-        return lazyCode is null && subaccountCode is null ? None : new PaystackSplit(lazyCode, subaccountCode);
+        return splitCodeValue is null && subaccountCode is null ? None : new PaystackSplit(splitCodeValue, subaccountCode);
     }
 
     /// <summary>

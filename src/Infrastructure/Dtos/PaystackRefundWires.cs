@@ -33,8 +33,8 @@ internal sealed record PaystackRefundWire(
     {
         // A transaction sent as a bare id (a string or number) rather than an object falls through
         // to null, as does an object whose reference is not a string.
-        if (transaction is { ValueKind: JsonValueKind.Object } object_ &&
-            object_.TryGetProperty("reference", out var reference) && reference.ValueKind == JsonValueKind.String)
+        if (transaction is { ValueKind: JsonValueKind.Object } transactionObject &&
+            transactionObject.TryGetProperty("reference", out var reference) && reference.ValueKind == JsonValueKind.String)
         {
             return reference.GetString();
         }
