@@ -1,5 +1,4 @@
 using Hostpanel.Sdk.Plugins.Payment;
-using Renrelia.Hostpanel.Plugins.Paystack.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.Paystack.Application;
 

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Renrelia.Hostpanel.Plugins.Paystack.Domain;
 
 // How payments are split on Paystack: a split code, or a subaccount that every payment is

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Hostpanel.Sdk.Plugins.Payment;
 using Renrelia.Hostpanel.Plugins.Paystack.Domain;
-using Renrelia.Hostpanel.Plugins.Paystack.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.Paystack.Infrastructure.Dtos;
 
 namespace Renrelia.Hostpanel.Plugins.Paystack.Infrastructure;
