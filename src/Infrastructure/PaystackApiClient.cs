@@ -266,7 +266,7 @@ internal sealed class PaystackApiClient : IPaystackApi
         // no list at all.
         if (envelope.Meta?.PageCount > 1 || wires.Count >= PaystackEndpoints.MaxRefundsPerPage)
         {
-            // Worked: 100 refunds on one page are refused, since a full page cannot be told from
+            // For example, 100 refunds on one page are refused, since a full page cannot be told from
             // the first of several; 99 with no meta pass, as a null page count compares false.
             throw new PaystackApiException(PaystackOperations.ListRefunds, PaystackFailureKind.IncompleteRefundList);
         }

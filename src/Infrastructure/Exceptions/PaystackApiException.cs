@@ -61,7 +61,7 @@ internal sealed class PaystackApiException : Exception
         string? errorCode)
     {
         // An undefined kind throws ArgumentOutOfRangeException from the constructor instead of
-        // building this exception. Worked: verify transaction, NotFound, 404 and no code gives
+        // building this exception. For example, verify transaction, NotFound, 404 and no code gives
         // "Paystack verify transaction failed: HTTP 404."
         var cause = kind switch
         {
